@@ -5,6 +5,10 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 namespace CaldaFen.Maf{
 /// <summary>
+/// Tones of the health lamps. The default, Waiting, paints grey.
+/// </summary>
+enum HealthTone{Waiting,Good,Working,Warning,Error}
+/// <summary>
 /// Status dot whose colour follows the tone. Only Good and Working pulse.
 /// </summary>
 sealed class PulseLight:Control{

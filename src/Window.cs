@@ -174,7 +174,7 @@ namespace CaldaFen.Maf
         /// <summary>
         /// Null when the service is not installed or cannot be queried.
         /// </summary>
-        static ServiceControllerStatus? ServiceState(){using(var service=new ServiceController("CaldaFenMafTraca")){try{return service.Status;}catch(InvalidOperationException){return null;}catch(System.ComponentModel.Win32Exception){return null;}}}
+        static ServiceControllerStatus? ServiceState(){using(var service=new ServiceController("CaldaFenMafTraca")){try{return service.Status;}catch(InvalidOperationException){return null;}catch(System.ComponentModel.Win32Exception){return null;}catch(NotImplementedException){return null;}}}
         static string Status(){var state=ServiceState();return state==null?"Service automatique · indisponible ou pas encore installé.":"Service automatique · "+(state==ServiceControllerStatus.Running?"en marche":"arrêté");}
         static void Sc(string arguments)
         {
