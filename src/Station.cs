@@ -41,7 +41,7 @@ static class Station {
  /// </summary>
  public static void Atomic(string path,byte[] data){string temporary=path+".tmp";File.WriteAllBytes(temporary,data);if(File.Exists(path))File.Replace(temporary,path,null);else File.Move(temporary,path);}
  public static void Record(string text){File.AppendAllText(FileAt("journal.txt"),DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+" · "+text.Trim()+"\r\n");}
- static SqlConnection Open(Settings cfg){var connection=new SqlConnection(new SqlConnectionStringBuilder{DataSource=cfg.Server+","+cfg.Port,InitialCatalog=cfg.Database,UserID=cfg.User,Password=cfg.Password,TrustServerCertificate=cfg.TrustLocalCertificate,ConnectTimeout=15}.ConnectionString);connection.Open();return connection;}
+ static SqlConnection Open(Settings cfg){var connection=new SqlConnection(new SqlConnectionStringBuilder{DataSource=cfg.Server+","+cfg.Port,InitialCatalog=cfg.Database,UserID=cfg.User,Password=cfg.Password,TrustServerCertificate=cfg.TrustLocalCertificate}.ConnectionString);connection.Open();return connection;}
  static T Query<T>(Settings cfg,string sql,Func<SqlDataReader,T> use){using(var connection=Open(cfg))using(var command=new SqlCommand(sql,connection){CommandTimeout=300})using(var reader=command.ExecuteReader())return use(reader);}
  public static string Test(Settings cfg){using(var connection=Open(cfg))return "Connexion réussie · "+cfg.Server+","+cfg.Port+" · base "+connection.Database+" · SQL Server "+connection.ServerVersion;}
  /// <summary>
