@@ -29,7 +29,8 @@ static class Program {
    +"CREATE TEMP VIEW INFORMATION_SCHEMA_VIEWS AS SELECT 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME FROM main.sqlite_master WHERE type = 'view';",Db))seed.ExecuteNonQuery();
   Directory.CreateDirectory(Option["folder"]);
   var portal=new HttpListener();portal.Prefixes.Add("http://127.0.0.1:"+Option["traca"]+"/");portal.Start();
-  new Thread(()=>{while(true)Answer(portal.GetContext());}){IsBackground=true}.Start();
+  // Mono answers a body without a length itself (411) and hands on its closed response.
+  new Thread(()=>{while(true)try{Answer(portal.GetContext());}catch(ObjectDisposedException){}}){IsBackground=true}.Start();
   var listener=new TcpListener(IPAddress.Loopback,int.Parse(Option["sql"]));listener.Start();
   Console.WriteLine("SQL Server (stand-in) on 127.0.0.1,"+Option["sql"]+" · Traça (stand-in) on http://127.0.0.1:"+Option["traca"]+"/");
   while(true){TcpClient client=listener.AcceptTcpClient();new Thread(()=>Serve(client)){IsBackground=true}.Start();}
