@@ -29,8 +29,13 @@ static class Station {
  static readonly JavaScriptSerializer Json=new JavaScriptSerializer();
  public static void SetupDirectory(){Directory.CreateDirectory(Folder);}
  public static string FileAt(string name){return Path.Combine(Folder,name);}
- public static Settings Load(){string file=FileAt("parametres.json");return File.Exists(file)?Json.Deserialize<Settings>(File.ReadAllText(file)):new Settings();}
- public static void Save(Settings cfg){Atomic(FileAt("parametres.json"),Encoding.UTF8.GetBytes(Json.Serialize(cfg)));}
+ /// <summary>
+ /// The JSON files of the data folder: null when the file is missing.
+ /// </summary>
+ static T Stored<T>(string name) where T:class{string file=FileAt(name);return File.Exists(file)?Json.Deserialize<T>(File.ReadAllText(file)):null;}
+ static void Store(string name,object value){Atomic(FileAt(name),Encoding.UTF8.GetBytes(Json.Serialize(value)));}
+ public static Settings Load(){return Stored<Settings>("parametres.json")??new Settings();}
+ public static void Save(Settings cfg){Store("parametres.json",cfg);}
  /// <summary>
  /// Settings saved without a source name show their query as its name.
  /// </summary>
@@ -89,7 +94,7 @@ static class Station {
  }
  static string Hash(byte[] data){using(var sha=SHA256.Create())return string.Concat(sha.ComputeHash(data).Select(b=>b.ToString("x2")));}
  public static string SourceId(Settings cfg){return Hash(Encoding.UTF8.GetBytes(cfg.Server+","+cfg.Port+"\n"+cfg.Database+"\n"+cfg.Query)).Substring(0,16);}
- public static MafPass LastPass(string source){string file=FileAt("dernier-passage.json");MafPass pass=File.Exists(file)?Json.Deserialize<MafPass>(File.ReadAllText(file)):null;return pass!=null&&pass.Source==source?pass:null;}
+ public static MafPass LastPass(string source){MafPass pass=Stored<MafPass>("dernier-passage.json");return pass!=null&&pass.Source==source?pass:null;}
  /// <summary>
  /// Posts to Traça with the import key and returns its answer. A 4xx answer, Traça's refusal,
  /// throws an InvalidDataException; any other failure another exception.
@@ -111,7 +116,7 @@ static class Station {
  public static string Sync(Settings cfg){
   string source=SourceId(cfg),pending=FileAt("en-attente"),folder=Path.Combine(pending,DateTime.UtcNow.Ticks.ToString("D19"));
   MafPass pass=LastPass(source)??new MafPass{Source=source};
-  Action<string> phase=name=>{pass.Phase=name;pass.Changed=DateTime.UtcNow.Ticks;Atomic(FileAt("dernier-passage.json"),Encoding.UTF8.GetBytes(Json.Serialize(pass)));};
+  Action<string> phase=name=>{pass.Phase=name;pass.Changed=DateTime.UtcNow.Ticks;Store("dernier-passage.json",pass);};
   phase("reading");
   int rows;string summary;
   try{
@@ -120,15 +125,14 @@ static class Station {
    else{string sample,used;Atomic(Path.Combine(folder,"export.csv"),Read(cfg,out rows,out sample,out used));summary=used+" · "+rows+" lignes.";}
   }catch(Exception error){Directory.Delete(folder,true);phase("read-error");return "Échec de la lecture · "+error.GetBaseException().Message;}
   long read=DateTime.UtcNow.Ticks;int sent=0,unchanged=0;
-  string record=FileAt("envois.json");
-  var accepted=File.Exists(record)?Json.Deserialize<Dictionary<string,string>>(File.ReadAllText(record)):new Dictionary<string,string>();
+  var accepted=Stored<Dictionary<string,string>>("envois.json")??new Dictionary<string,string>();
   try{
    foreach(string directory in Directory.GetDirectories(pending).OrderBy(d=>d)){
     phase(directory==folder?"sending":"pending");
     foreach(string file in Directory.GetFiles(directory).OrderBy(f=>f)){
      byte[] data=File.ReadAllBytes(file);string name=Path.GetFileName(file),key=source+"/"+name,hash=Hash(data),last;
      if(accepted.TryGetValue(key,out last)&&last==hash)unchanged++;
-     else{Post("api/maf/import?fichier="+Uri.EscapeDataString(name),cfg.Token,data);accepted[key]=hash;Atomic(record,Encoding.UTF8.GetBytes(Json.Serialize(accepted)));sent++;}
+     else{Post("api/maf/import?fichier="+Uri.EscapeDataString(name),cfg.Token,data);accepted[key]=hash;Store("envois.json",accepted);sent++;}
      File.Delete(file);
     }
     Directory.Delete(directory);
