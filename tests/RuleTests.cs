@@ -51,6 +51,9 @@ public class RuleTests {
   Assert.Equal(5,report.ToString().Split('\n').Length-1);
   Assert.Equal(4,batches.Problems.Count);Assert.Contains("poids négatif : -2 kg",batches.Problems[3]);
   Assert.Throws<IOException>(()=>PalletBatches.Read(Rows(new object[]{"500000","L1","P","V","A","10"}),folder,report));
+  folder=Directory.CreateDirectory(Path.Combine(folder,"retour")).FullName;
+  PalletBatches.Read(Rows(new object[]{"500000","L1","P","V","A","10"},new object[]{"500000.5","L1","P","V","A","1"},new object[]{"500001","L1","P","V","A","10"}),folder,report);
+  Assert.Equal(new[]{"-9223372036854775808-0000.csv","2000-0000.csv","2000-0001.csv"},Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n=>n,StringComparer.Ordinal));
  }
  [Fact] public void StationKeepsSettingsJournalAndPasses(){
   Station.Folder=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N"));Station.SetupDirectory();
