@@ -196,7 +196,7 @@ internal sealed class PalletBatches {
  }
  internal string Summary(){return Rows.ToString()+" lignes de production · "+Pallets.ToString()+" palox · "+Flagged.ToString()+" palox/groupes signalés (lignes conservées) · "+Files.ToString()+" fichier(s).";}
  sealed class Writer:System.IDisposable{
-  readonly PalletBatches totals;readonly string directory;readonly byte[] header;System.IO.Stream output;long? bucket;int part,rows;long bytes;readonly System.Collections.Generic.Dictionary<long,int> parts=new System.Collections.Generic.Dictionary<long,int>();
+  readonly PalletBatches totals;readonly string directory;readonly byte[] header;System.IO.Stream output;long? bucket;int rows;long bytes;readonly System.Collections.Generic.Dictionary<long,int> parts=new System.Collections.Generic.Dictionary<long,int>();
   public Writer(PalletBatches totals,string directory,string[] headers){this.totals=totals;this.directory=directory;header=Utf8.GetBytes(Export.Line(headers));}
   public void Write(long nextBucket,string[] values){
    byte[] row=Utf8.GetBytes(Export.Line(values));
@@ -204,7 +204,7 @@ internal sealed class PalletBatches {
    // A null bucket forces the first row to open a file. Within one bucket the part number rises:
    // 493-0000.csv, then 493-0001.csv, also when the bucket comes back after another one.
    if(bucket!=nextBucket || rows>=MaxRows || bytes+row.Length>MaxBytes){
-    Dispose();parts[nextBucket]=part=parts.TryGetValue(nextBucket,out int last)?last+1:0;bucket=nextBucket;rows=0;bytes=header.Length;totals.Files++;
+    Dispose();int part=parts[nextBucket]=parts.TryGetValue(nextBucket,out int last)?last+1:0;bucket=nextBucket;rows=0;bytes=header.Length;totals.Files++;
     if(directory!=null){
      string name=nextBucket.ToString(System.Globalization.CultureInfo.InvariantCulture)+"-"+part.ToString("D4")+".csv";
      // CreateNew never overwrites. An existing file with that name makes the call throw.
