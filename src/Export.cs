@@ -178,8 +178,8 @@ internal sealed class PalletBatches {
     string rawWeight=values[indexes[5]].Trim();
     if(!validCode)issue="code palox absent ou illisible";
     else if(rawWeight.Length==0)issue="poids absent";
-    else if(!decimal.TryParse(rawWeight.Replace(',','.'),System.Globalization.NumberStyles.AllowLeadingSign|System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out decimal ignoredWeight))issue="poids illisible : "+rawWeight;
-    else if(ignoredWeight<0)issue="poids négatif : "+rawWeight+" kg";
+    else if(!decimal.TryParse(rawWeight.Replace(',','.'),System.Globalization.NumberStyles.AllowLeadingSign|System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out decimal weight))issue="poids illisible : "+rawWeight;
+    else if(weight<0)issue="poids négatif : "+rawWeight+" kg";
     else if(values[indexes[1]]!=current[1] || values[indexes[2]]!=current[2] || values[indexes[3]]!=current[3])issue="plusieurs lots, producteurs ou variétés pour ce palox";
     if(issue!=null){
      if(!flagged){totals.Flagged++;flagged=true;}
