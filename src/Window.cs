@@ -85,8 +85,8 @@ namespace CaldaFen.Maf
             MafPass last=monitoredSource==null?null:Station.LastPass(monitoredSource);
             var now=DateTime.UtcNow;var status=ServiceState();
             // A SQL result older than 55 seconds is shown as unknown (null) rather than trusted.
-            bool? authentication=MafHealth.Recent(lastProbe.Ticks,now,TimeSpan.FromSeconds(55))?sqlReachable:null;
-            var health=MafHealth.Evaluate(status==ServiceControllerStatus.Running,authentication,tracaOnline,last,now);
+            bool? reachable=MafHealth.Recent(lastProbe.Ticks,now,TimeSpan.FromSeconds(55))?sqlReachable:null;
+            var health=MafHealth.Evaluate(status==ServiceControllerStatus.Running,reachable,tracaOnline,last,now);
             readTitle.Text=health.Title;
             readDetails.Text=(monitoredDatabase==null?"":monitoredDatabase+" · ")+MafHealth.LastReadLabel(last);
             readLamp.ShowTone(health.Tone,Visible&&WindowState!=FormWindowState.Minimized);
@@ -96,10 +96,10 @@ namespace CaldaFen.Maf
             if(!Visible||WindowState==FormWindowState.Minimized){readLamp.ShowTone(HealthTone.Waiting,false);return;}
             bool online=UpdateConnectionLamp();
             // The probe runs at most every 30 seconds, although the timer fires every 2.
-            bool tracaFresh=MafHealth.Recent(lastProbe.Ticks,DateTime.UtcNow,TimeSpan.FromSeconds(30));
+            bool probeFresh=MafHealth.Recent(lastProbe.Ticks,DateTime.UtcNow,TimeSpan.FromSeconds(30));
             // The async void method can be re-entered by the timer while awaiting, so probePending
             // blocks overlapping probes.
-            if(probePending||tracaFresh){PaintHealth(online);return;}
+            if(probePending||probeFresh){PaintHealth(online);return;}
             probePending=true;
             try{
                 Settings saved=Station.Load();string source=Station.SourceId(saved);
@@ -189,7 +189,7 @@ namespace CaldaFen.Maf
             // changes.
             if(Station.IsStandard(c.Query))Station.PreviewStandard(c);else{int count;string sample,used;Station.Read(c,out count,out sample,out used);}Station.Save(c);
             // The service always runs the copy under Program Files, not the launched executable.
-            string file=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"CaldaFen","Connecteur MAF");Directory.CreateDirectory(file);string target=Path.Combine(file,"CaldaFen-Connecteur-MAF.exe");string source=Application.ExecutablePath;
+            string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"CaldaFen","Connecteur MAF");Directory.CreateDirectory(folder);string target=Path.Combine(folder,"CaldaFen-Connecteur-MAF.exe");string source=Application.ExecutablePath;
             // Stop before copying because a running executable cannot be overwritten. sc requires
             // a space after each "=". The inner escaped quotes keep a target path with spaces as
             // one argument.
