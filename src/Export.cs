@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.IO;
@@ -60,7 +61,7 @@ internal static class Export {
   int[] indexes=Columns(names);
   string[] missing=Labels.Where((label,i)=>indexes[i]<0).ToArray();
   if(missing.Length>0)throw new InvalidDataException("Colonnes manquantes dans la requête : "+string.Join(", ",missing));
-  System.Collections.Generic.List<string> examples=new System.Collections.Generic.List<string>();
+  List<string> examples=new List<string>();
   rows=0;
   using(MemoryStream output=new MemoryStream()){
    Action<string[]> write=fields=>{byte[] data=utf8.GetBytes(Line(fields));
@@ -134,7 +135,7 @@ internal sealed class MafHealth {
  internal static string LastReadLabel(MafPass pass){if(pass==null||pass.LastRead<=0||pass.LastRead>DateTime.MaxValue.Ticks)return "Aucune lecture confirmée pour cette source";
   DateTime local=new DateTime(pass.LastRead,DateTimeKind.Utc).ToLocalTime();
   // The row count uses French grouping on any machine culture: 12345 reads "12 345".
-  return "Dernière lecture le "+local.ToString("dd/MM à HH:mm:ss")+" · "+pass.Rows.ToString("N0",System.Globalization.CultureInfo.GetCultureInfo("fr-FR"))+" lignes lues";}
+  return "Dernière lecture le "+local.ToString("dd/MM à HH:mm:ss")+" · "+pass.Rows.ToString("N0",CultureInfo.GetCultureInfo("fr-FR"))+" lignes lues";}
 }
 // Fabrique les fichiers remis à Traça.
 internal sealed class PalletBatches {
@@ -145,18 +146,18 @@ internal sealed class PalletBatches {
  /// </summary>
  const int CodesPerFile=250;
  internal int Rows,Pallets,Flagged,Files;
- internal readonly System.Collections.Generic.List<string> Examples=new System.Collections.Generic.List<string>();
- internal readonly System.Collections.Generic.List<string> Problems=new System.Collections.Generic.List<string>();
- static readonly System.Text.Encoding Utf8=new System.Text.UTF8Encoding(false,true);
+ internal readonly List<string> Examples=new List<string>();
+ internal readonly List<string> Problems=new List<string>();
+ static readonly Encoding Utf8=new UTF8Encoding(false,true);
  /// <summary>
  /// With a null destination nothing is written, but rows, pallets and files are still counted. Rows
  /// with problems are kept in the output.
  /// </summary>
- internal static PalletBatches Read(System.Data.IDataReader reader,string destination,System.IO.TextWriter report){
+ internal static PalletBatches Read(IDataReader reader,string destination,TextWriter report){
   PalletBatches totals=new PalletBatches();
-  string[] names=System.Linq.Enumerable.Range(0,reader.FieldCount).Select(reader.GetName).ToArray();
+  string[] names=Enumerable.Range(0,reader.FieldCount).Select(reader.GetName).ToArray();
   int[] indexes=Export.Columns(names);
-  if(indexes.Any(i=>i<0))throw new System.IO.InvalidDataException("Colonnes SQL manquantes : "+string.Join(", ",Export.Labels.Where((n,i)=>indexes[i]<0)));
+  if(indexes.Any(i=>i<0))throw new InvalidDataException("Colonnes SQL manquantes : "+string.Join(", ",Export.Labels.Where((n,i)=>indexes[i]<0)));
   // Grouping works on consecutive rows only. A code that reappears after another code starts a new
   // group and is counted again.
   string[] values=new string[names.Length],current=null;string currentCode=null;bool flagged=false;
@@ -166,7 +167,7 @@ internal sealed class PalletBatches {
     for(int i=0;i<values.Length;i++)values[i]=Export.Cell(reader.GetValue(i));
     string code=values[indexes[0]].Trim();
     if(currentCode!=code){
-     current=System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(indexes,i=>values[i]));
+     current=indexes.Select(i=>values[i]).ToArray();
      flagged=false;
      currentCode=code;
      if(code.Length>0)totals.Pallets++;
@@ -174,11 +175,11 @@ internal sealed class PalletBatches {
     }
     string issue=null;
     // Unlike Export.Csv, "123456.0" is unreadable here.
-    bool validCode=long.TryParse(code,System.Globalization.NumberStyles.Integer,System.Globalization.CultureInfo.InvariantCulture,out long number);
+    bool validCode=long.TryParse(code,NumberStyles.Integer,CultureInfo.InvariantCulture,out long number);
     string rawWeight=values[indexes[5]].Trim();
     if(!validCode)issue="code palox absent ou illisible";
     else if(rawWeight.Length==0)issue="poids absent";
-    else if(!decimal.TryParse(rawWeight.Replace(',','.'),System.Globalization.NumberStyles.AllowLeadingSign|System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out decimal weight))issue="poids illisible : "+rawWeight;
+    else if(!decimal.TryParse(rawWeight.Replace(',','.'),NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out decimal weight))issue="poids illisible : "+rawWeight;
     else if(weight<0)issue="poids négatif : "+rawWeight+" kg";
     else if(values[indexes[1]]!=current[1] || values[indexes[2]]!=current[2] || values[indexes[3]]!=current[3])issue="plusieurs lots, producteurs ou variétés pour ce palox";
     if(issue!=null){
@@ -191,24 +192,24 @@ internal sealed class PalletBatches {
     writer.Write(validCode?number/CodesPerFile:long.MinValue,values);
    }
   }
-  if(reader.NextResult())throw new System.IO.InvalidDataException("La requête renvoie plusieurs tableaux.");
+  if(reader.NextResult())throw new InvalidDataException("La requête renvoie plusieurs tableaux.");
   return totals;
  }
  internal string Summary(){return Rows.ToString()+" lignes de production · "+Pallets.ToString()+" palox · "+Flagged.ToString()+" palox/groupes signalés (lignes conservées) · "+Files.ToString()+" fichier(s).";}
- sealed class Writer:System.IDisposable{
-  readonly PalletBatches totals;readonly string directory;readonly byte[] header;System.IO.Stream output;long? bucket;int rows;long bytes;readonly System.Collections.Generic.Dictionary<long,int> parts=new System.Collections.Generic.Dictionary<long,int>();
+ sealed class Writer:IDisposable{
+  readonly PalletBatches totals;readonly string directory;readonly byte[] header;Stream output;long? bucket;int rows;long bytes;readonly Dictionary<long,int> parts=new Dictionary<long,int>();
   public Writer(PalletBatches totals,string directory,string[] headers){this.totals=totals;this.directory=directory;header=Utf8.GetBytes(Export.Line(headers));}
   public void Write(long nextBucket,string[] values){
    byte[] row=Utf8.GetBytes(Export.Line(values));
-   if(header.Length+row.Length>MaxBytes)throw new System.IO.InvalidDataException("Une seule ligne MAF dépasse 10 Mo. Aucun transfert de cet aperçu.");
+   if(header.Length+row.Length>MaxBytes)throw new InvalidDataException("Une seule ligne MAF dépasse 10 Mo. Aucun transfert de cet aperçu.");
    // A null bucket forces the first row to open a file. Within one bucket the part number rises:
    // 493-0000.csv, then 493-0001.csv, also when the bucket comes back after another one.
    if(bucket!=nextBucket || rows>=MaxRows || bytes+row.Length>MaxBytes){
     Dispose();int part=parts[nextBucket]=parts.TryGetValue(nextBucket,out int last)?last+1:0;bucket=nextBucket;rows=0;bytes=header.Length;totals.Files++;
     if(directory!=null){
-     string name=nextBucket.ToString(System.Globalization.CultureInfo.InvariantCulture)+"-"+part.ToString("D4")+".csv";
+     string name=nextBucket.ToString(CultureInfo.InvariantCulture)+"-"+part.ToString("D4")+".csv";
      // CreateNew never overwrites. An existing file with that name makes the call throw.
-     output=new System.IO.FileStream(System.IO.Path.Combine(directory,name),System.IO.FileMode.CreateNew,System.IO.FileAccess.Write,System.IO.FileShare.None);
+     output=new FileStream(Path.Combine(directory,name),FileMode.CreateNew,FileAccess.Write,FileShare.None);
      output.Write(header,0,header.Length);
     }
    }
