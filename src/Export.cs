@@ -67,12 +67,12 @@ internal static class Export {
    Action<string[]> write=fields=>{byte[] data=utf8.GetBytes(Line(fields));
     // The size is checked before writing, so the buffer never goes past 10,000,000 bytes, header
     // line included.
-    if(output.Length+data.Length>10000000)throw new InvalidDataException("Export supérieur à 10 Mo. Adapter la période dans la requête.");
+    if(output.Length+data.Length>PalletBatches.MaxBytes)throw new InvalidDataException("Export supérieur à 10 Mo. Adapter la période dans la requête.");
     output.Write(data,0,data.Length);};
    write(names);
    while(reader.Read()){
     // The header is not counted, so the 100,001st data row throws.
-    if(++rows>100000)throw new InvalidDataException("Export supérieur à 100 000 lignes.");
+    if(++rows>PalletBatches.MaxRows)throw new InvalidDataException("Export supérieur à 100 000 lignes.");
     string[] values=Enumerable.Range(0,names.Length).Select(i=>Cell(reader.GetValue(i))).ToArray();
     // The code must be exactly six digits, with an optional zero-only decimal part: "123456.00"
     // passes, "12345" fails. The weight accepts a comma decimal, but not thousands separators or
@@ -139,8 +139,8 @@ internal sealed class MafHealth {
 }
 // Fabrique les fichiers remis à Traça.
 internal sealed class PalletBatches {
- const int MaxBytes=10000000;
- const int MaxRows=100000;
+ internal const int MaxBytes=10000000;
+ internal const int MaxRows=100000;
  /// <summary>
  /// Codes are grouped 250 per file series: code 123456 goes to bucket 493.
  /// </summary>
