@@ -11,8 +11,8 @@ class Agent:ServiceBase {
  bool signalFailed;
  public Agent(){ServiceName = "CaldaFenMafTraca";AutoLog=false;}
  protected override void OnStart(string[] args){
-  presence=new Timer(new TimerCallback(ReportPresence), null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
-  timer=new Timer(new TimerCallback(Tick), null, TimeSpan.Zero, TimeSpan.FromMinutes(10));
+  presence=new Timer(ReportPresence, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+  timer=new Timer(Tick, null, TimeSpan.Zero, TimeSpan.FromMinutes(10));
  }
  void ReportPresence(object state){
   // Le signal part toutes les minutes, indépendamment de l'arrivée des palox.
